@@ -248,6 +248,7 @@ namespace HPIUtil.NET
 
 			if (file.readmethod == SubFile.DECOMPRESS 
 				&& file.Archive.FileType == 1 
+				&& ((HPI1)file.Archive).decryptkey == 0
 				&& file.Compression == SubFile.COMPRESSION_ZLIB)
 			{
 				tmpstream = ((HPI1_File)file).ReadRawData();

@@ -62,7 +62,7 @@ namespace HPIUtil.NET
                 i++;
             }
             int length = i - name_offset;
-            string rootname = System.Text.Encoding.ASCII.GetString(nameblock, name_offset, length);
+            string rootname = System.Text.Encoding.ASCII.GetString(nameblock, name_offset, length - 1);
 
             // create the root dir object and thus make the tree
             root = new HPI2_Dir(4, rootname, null, this, file);
@@ -229,19 +229,19 @@ namespace HPIUtil.NET
             // Write nameblock header and body to disk;
             int name_start = (int)instream.Position;
             names.Flush();
-            int name_size = (int)names_buffer.Length;
             block = names_buffer.ToArray();
             names_buffer.Close();
 
             EncodeAndWriteBlock(new BinaryWriter(instream), block, compression_method);
+            int name_size = (int)instream.Position - name_start;
 
             // Write dirblock header and body to disk;
             int dir_start = (int)instream.Position;
             dirs.Flush();
-            int dir_size = (int)dirs_buffer.Length;
             block = dirs_buffer.ToArray();
             dirs_buffer.Close();
             EncodeAndWriteBlock(new BinaryWriter(instream), block, compression_method);
+            int dir_size = (int)instream.Position - dir_start;
 
             // write trailing comment
             byte[] comment = System.Text.Encoding.ASCII.GetBytes("Created with HPIUtil.NET by Jan Example (author@mail.example) - Total Annihilation: Kingdoms Copyright 1999 Cavedog Entertainment");
@@ -415,7 +415,7 @@ namespace HPIUtil.NET
                 int length = j - name_offset;
 
                 // create the subdir object and add it to the tree
-                string dname = System.Text.Encoding.ASCII.GetString(((HPI2)archive).nameblock, name_offset, length);
+                string dname = System.Text.Encoding.ASCII.GetString(((HPI2)archive).nameblock, name_offset, length - 1);
                 subdirs.Add(new HPI2_Dir(subdirs_offset + i * 20 + 4, dname, this, archive, fstream));
             }
             int file_offset = BitConverter.ToInt32(((HPI2)archive).dirblock, offset + 8);

@@ -4,7 +4,6 @@ using System.IO;
 
 using SevenZip;
 using SevenZip.Compression.LZMA;
-using SevenZip.Compression.RangeCoder;
 
 
 namespace HPIUtil.NET
@@ -74,12 +73,12 @@ namespace HPIUtil.NET
 		public Zip_Dir(string name, SubDir parent, Archive zip, int level) : base(name, parent, zip) 
 		{
 			this.level = level;
-			int mindir = int.MaxValue;
+			string prefix = FullName == "" ? "" : FullName + "/";
 
 			foreach (ICSharpCode.SharpZipLib.Zip.ZipEntry entry in ((Zip)zip).zip)
 			{
 				string[] dirs = entry.Name.Split('/');
-				if (entry.Name.StartsWith(FullName))
+				if (entry.Name.StartsWith(prefix))
 				{
 					// Directory names end in '/', so Split yields one extra empty element; "a/b/"
 					// gives 3 parts and belongs at level 2.
@@ -98,25 +97,23 @@ namespace HPIUtil.NET
 						files.Add(new Zip_File(Path.GetFileName(entry.Name), this, zip, entry));
 						num_entries++;
 					}
-					mindir = Math.Min(mindir, dirs.Length);
 				}
 				
 			}
-			// Entries may lack explicit directory records; when no entry under this path sits at
-			// this level, names from entries at the shallowest depth become subdirectories,
-			// deduplicated through pdirs.
-			if (mindir > level) 
+			// Entries may lack explicit directory records; the folder names that entries below
+			// this path hold at this level become subdirectories too, deduplicated through pdirs.
+			ArrayList pdirs = new ArrayList();
+			foreach (SubDir d in subdirs)
+				pdirs.Add(d.Name);
+			foreach (ICSharpCode.SharpZipLib.Zip.ZipEntry entry in ((Zip)zip).zip)
 			{
-				ArrayList pdirs = new ArrayList();
-				foreach (ICSharpCode.SharpZipLib.Zip.ZipEntry entry in ((Zip)zip).zip)
+				string[] dirs = entry.Name.Split('/');
+				if (entry.Name.StartsWith(prefix) && dirs.Length > level && dirs[level-1] != "" && !pdirs.Contains(dirs[level-1]))
 				{
-					string[] dirs = entry.Name.Split('/');
-					if (dirs.Length == mindir && !pdirs.Contains(dirs[0]))
-					{
-						SubDir newdir = new Zip_Dir(dirs[0], this, zip, level+1);
-						subdirs.Add(newdir);
-						pdirs.Add(dirs[0]);
-					}
+					SubDir newdir = new Zip_Dir(dirs[level-1], this, zip, level+1);
+					subdirs.Add(newdir);
+					pdirs.Add(dirs[level-1]);
+					num_entries++;
 				}
 			}
 		}

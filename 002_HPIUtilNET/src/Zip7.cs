@@ -46,7 +46,8 @@ namespace HPIUtil.NET
 
             EncodedHeader,
 
-            StartPos
+            StartPos,
+            Dummy
         };
         public struct DecodedUInt64
         {
@@ -134,14 +135,14 @@ namespace HPIUtil.NET
 
         internal Zip7(IHpiUtilCallback callback) : base(callback)
         {
-            this.filetype = ArchiveFormats.F7ZIP;
+            this.filetype = HpiUtil.SEVENZIP;
             this.root = new Zip7_Dir("", null, this);
         }
 
         internal Zip7(Stream file, IHpiUtilCallback callback) : base(file, callback)
         {
             //no need to call file.Open()
-            this.filetype = ArchiveFormats.F7ZIP;
+            this.filetype = HpiUtil.SEVENZIP;
             file.Seek(0, SeekOrigin.Begin);
             Byte[] header = new Byte[12];
             file.Read(header, 0, 12);
@@ -582,6 +583,7 @@ namespace HPIUtil.NET
                     case (Byte)k7zID.LastAccessTime:
                     case (Byte)k7zID.LastWriteTime:
                     case (Byte)k7zID.WinAttributes:
+                    case (Byte)k7zID.Dummy:
                         {
                             pos += (int)length;
                             //Ignore.
@@ -980,7 +982,7 @@ namespace HPIUtil.NET
 
             Byte[] tempheader = new Byte[0x20];
             instream.Write(tempheader, 0, 0x20);
-            archive.Callback.StartCompression(ArchiveFormats.F7ZIP);
+            archive.Callback.StartCompression(HpiUtil.SEVENZIP);
             archive.Callback.SetNumFiles(archive.files.Count);            
 
             //create packed stream
@@ -1117,7 +1119,7 @@ namespace HPIUtil.NET
                 temp.WriteByte(0x00);
                 temp.WriteByte(0x00);
             }
-            WriteEncodedUInt64(buffer, (UInt64)temp.Length);
+            WriteEncodedUInt64(buffer, (UInt64)temp.Length + 1);
             buffer.WriteByte(0x00);
             temp.WriteTo(buffer);
             temp.Close();
