@@ -22,9 +22,8 @@ namespace HPIEdit
 		}
 
 		/// <summary>
-		/// Each file is extracted to the temp folder under its bare name before the drag starts.
-		/// Only the last file in the list ends up in the data object, because a new one replaces it
-		/// on every pass.
+		/// Each file is extracted to the temp folder under its bare name before the drag starts, and
+		/// all of them go into one data object.
 		/// </summary>
 		public override DragResult DoDragDrop(int flag)
 		{
@@ -33,16 +32,16 @@ namespace HPIEdit
 				return DragResult.wxDragError;
 			}
 
+			FileDataObject fileDataObject = new FileDataObject();
+
 			foreach(SubFile subfile in files) {
 
 				string tmpfile = Path.Combine(Path.GetTempPath(), Path.GetFileName(subfile.Name));
 				parent.DoExtract(subfile, tmpfile, true);
-			
-				FileDataObject fileDataObject = new FileDataObject();
 
 				fileDataObject.AddFile(tmpfile);
-				this.DataObject = fileDataObject;
 			}
+			this.DataObject = fileDataObject;
 			return base.DoDragDrop(flag);
 		}
 	}
