@@ -86,7 +86,7 @@ namespace wx
 				control.Location = pos;
 			if (size.Width > 0 && size.Height > 0)
 				control.Size = size;
-			if (parent != null)
+			if (parent != null && !(control is Form))
 				parent.AddChild(this);
 		}
 

@@ -23,7 +23,7 @@ namespace HPIEdit
 		public TreeCtrl dirtree;
 		public bool changed = false;
 
-		private ListCtrl filelist;
+		internal ListCtrl filelist;
 		private wx.ImageList icons = new wx.ImageList(16, 16);
 		private Hashtable iconindex = new Hashtable();
 		private CompressionProgress progress;
@@ -164,7 +164,7 @@ namespace HPIEdit
 		/// Writes the archive in the given format through a temporary file, since the entries are
 		/// still read from the open file, then puts it in place of path and opens it.
 		/// </summary>
-		private void DoSave(string path, short type)
+		internal void DoSave(string path, short type)
 		{
 			string temp = path + ".tmp";
 			Stream output = File.Create(temp);
