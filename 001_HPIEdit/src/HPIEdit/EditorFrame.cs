@@ -79,7 +79,8 @@ namespace HPIEdit
 		}
 
 		/// <summary>
-		/// An exception in the action shows the error dialog instead of ending the program.
+		/// An exception in the action closes the progress dialog it left open and shows the error
+		/// dialog instead of ending the program.
 		/// </summary>
 		private EventListener Guarded(EventListener action)
 		{
@@ -87,6 +88,8 @@ namespace HPIEdit
 				try {
 					action(sender, e);
 				} catch(Exception ex) {
+					progress.Unlock();
+					progress.EndCompression();
 					new ErrorDialog(this, ex).ShowModal();
 				}
 			};
