@@ -95,7 +95,7 @@ namespace SevenZip.Compression.LZMA
 						progress.SetProgress(inSize, written);
 				}
 			}
-			catch (Exception e) when (!(e is IOException) || e is EndOfStreamException)
+			catch (Exception)
 			{
 				throw new DataErrorException();
 			}
