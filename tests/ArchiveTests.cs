@@ -174,4 +174,35 @@ public class ArchiveTests
 		if (type == HpiUtil.SEVENZIP)
 			SevenZipTest(bytes);
 	}
+
+	[Fact]
+	public void RemovedEntriesAreNotWritten()
+	{
+		Archive archive = Sample(HpiUtil.ZIP);
+		((SubFile)archive.Root.files[0]).Dispose();
+		((SubDir)((SubDir)archive.Root.subdirs[0]).subdirs[0]).Dispose();
+		Archive reopened = HpiUtil.Open(new MemoryStream(Write(archive, HpiUtil.ZIP)));
+		Assert.Equal(new[] { "units/b.fbi" }, ReadAll(reopened).Keys);
+	}
+
+	class RecordingCallback : IHpiUtilCallback
+	{
+		public readonly List<string> Calls = new List<string>();
+		public void StartCompression(short action) { Calls.Add("start " + action); }
+		public void SetNumFiles(long numfiles) { Calls.Add("files " + numfiles); }
+		public void CompressionProgress(string filename) { Calls.Add(filename); }
+		public void EndCompression() { Calls.Add("end"); }
+		public short Action { get { return 2; } }
+	}
+
+	[Fact]
+	public void WritingReportsProgress()
+	{
+		RecordingCallback callback = new RecordingCallback();
+		Archive archive = HpiUtil.Create(HpiUtil.HPI_TA, callback);
+		archive.Root.AddFile("a.txt", new MemoryStream(new byte[] { 1 }));
+		archive.Root.AddSubDir("units").AddFile("b.fbi", new MemoryStream(new byte[] { 2 }));
+		Write(archive, HpiUtil.HPI_TA);
+		Assert.Equal(new[] { "start 2", "files 2", "a.txt", "b.fbi", "end" }, callback.Calls);
+	}
 }
