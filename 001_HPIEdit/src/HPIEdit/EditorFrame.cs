@@ -351,8 +351,10 @@ namespace HPIEdit
 			progress.SetNumFiles(rows.Length);
 			progress.Lock();
 			try {
-				foreach (int row in rows)
-					DoExtract(FileAt(row), Path.Combine(dd.Path, FileAt(row).Name), false);
+				foreach (int row in rows) {
+					SubFile file = FileAt(row);
+					DoExtract(file, Path.Combine(dd.Path, file.Name), false);
+				}
 			} finally {
 				progress.Unlock();
 				progress.EndCompression();
