@@ -98,6 +98,29 @@ public class ArchiveTests
 	}
 
 	[Fact]
+	public void SevenZipWithEightFilesAndWideNameReadsBack()
+	{
+		Archive archive = HpiUtil.Create(HpiUtil.SEVENZIP);
+		for (int i = 0; i < 7; i++)
+			archive.Root.AddFile("f" + i + ".txt", new MemoryStream(new byte[] { (byte)i }));
+		// U+4E00 holds a zero low byte
+		archive.Root.AddFile("\u4e00.txt", new MemoryStream(new byte[] { 7 }));
+		Dictionary<string, byte[]> files = ReadAll(HpiUtil.Open(new MemoryStream(Write(archive, HpiUtil.SEVENZIP))));
+		Assert.Equal(8, files.Count);
+		Assert.Equal(new byte[] { 7 }, files["\u4e00.txt"]);
+	}
+
+	/// <summary>data/empty.7z: f1.txt to f9.txt ("file 1\n" ...) and the empty file empty.txt, made by 7z.</summary>
+	[Fact]
+	public void SevenZipEmptyFileAfterEightFilesIsKept()
+	{
+		Dictionary<string, byte[]> files = ReadAll(HpiUtil.Open(File.OpenRead(Path.Combine("data", "empty.7z"))));
+		Assert.Equal(10, files.Count);
+		Assert.Equal("file 9\n", Encoding.ASCII.GetString(files["f9.txt"]));
+		Assert.Empty(files["empty.txt"]);
+	}
+
+	[Fact]
 	public void SevenZipProgramAcceptsWrittenArchive()
 	{
 		SevenZipTest(Write(Sample(HpiUtil.SEVENZIP), HpiUtil.SEVENZIP));

@@ -265,8 +265,9 @@ namespace HPIUtil.NET
 				filestream.Seek(numchunks * 4, SeekOrigin.Current);
 				int[] chunksizes = new int[numchunks];
 				buffersize = filedata.Read(tmpstream = new byte[65536], 0, 65536);
+				// an empty file has no chunks
 				if (buffersize == 0)
-					throw new HPIException("This can't be right, found an empty file: " + file.FullName);
+					return;
 
 				int chunknum = 0;
 				byte[] header = new byte[19];

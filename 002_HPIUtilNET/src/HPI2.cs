@@ -122,7 +122,7 @@ namespace HPIUtil.NET
                     DecompressZLIB(memstream, block, 19, c_length);
                 }
 
-                block = memstream.GetBuffer();
+                block = memstream.ToArray();
                 return block;
             }
             else
@@ -365,11 +365,20 @@ namespace HPIUtil.NET
         {
             if (native)
             {
-                IntPtr indata = Marshal.UnsafeAddrOfPinnedArrayElement(data, 0);
                 int outsize = insize + 1024;
                 byte[] outdata = new byte[outsize];
-                IntPtr outdataptr = Marshal.UnsafeAddrOfPinnedArrayElement(outdata, 0);
-                int clength = zlib_compress(indata, outdataptr, insize, outsize);
+                GCHandle inpin = GCHandle.Alloc(data, GCHandleType.Pinned);
+                GCHandle outpin = GCHandle.Alloc(outdata, GCHandleType.Pinned);
+                int clength;
+                try
+                {
+                    clength = zlib_compress(inpin.AddrOfPinnedObject(), outpin.AddrOfPinnedObject(), insize, outsize);
+                }
+                finally
+                {
+                    inpin.Free();
+                    outpin.Free();
+                }
                 if (clength < 0)
                 {
                     throw new HPIException("An error occurred in Native-Code ZLIB compression");

@@ -177,6 +177,7 @@ namespace HPIUtil.NET
 				smallbuff += read;
 				
 			}
+			instr.Close();
 			// A short read (stream ended before Size bytes) fails the same check as a checksum
 			// mismatch, after the partial data has already been written to instream.
 			if (smallbuff != Size || crc.GetDigest() != (uint)zipentry.Crc)

@@ -299,6 +299,8 @@ namespace HPIUtil.NET
                         compressedSize = (Int64)this.archiveheader.main_streamsinfo.unpackinfo.folders[folderid].subsizes[fileid - this.folderstartfileindex[folderid]];
                     new Zip7_File(Path.GetFileName(this.archiveheader.filesinfo.files[i].name), compressedSize, currentdir, i, this);
                 }
+                else if (this.archiveheader.filesinfo.files[i].isemptyfile)
+                    new Zip7_File(Path.GetFileName(this.archiveheader.filesinfo.files[i].name), 0, currentdir, i, this);
             }
         }
 
@@ -502,6 +504,8 @@ namespace HPIUtil.NET
                             Byte bytedata = data[pos++];
                             for (ulong i = 0; i < numfiles; i++)
                             {
+                                if (type != (Byte)k7zID.EmptyStream && !fi.files[i].isemptystream)
+                                    continue;
                                 if (maxsize == 8)
                                 {
                                     bytedata = data[pos++];
@@ -563,7 +567,7 @@ namespace HPIUtil.NET
                                 {
                                     zerokills = pos;
                                     //search zerokills
-                                    while (data[zerokills] != 0x00)
+                                    while (data[zerokills] != 0x00 || data[zerokills + 1] != 0x00)
                                         zerokills += 2;
 
                                     myLet = zerokills - pos;
@@ -768,7 +772,7 @@ namespace HPIUtil.NET
                     {
                         pos = (tempsisisi = pos) + 1; allDefined = data[tempsisisi];
                     }
-                    digestsDefined[i] = (((int)Math.Pow(2, mask)) & allDefined) != 0;
+                    digestsDefined[i] = ((0x80 >> mask) & allDefined) != 0;
                     mask++;
                     if (mask == 8)
                         mask = 0;
@@ -870,14 +874,16 @@ namespace HPIUtil.NET
                     UInt64 size = d.value;
                     zpi.packsizes[i] = size;
                 }
+                k = header[pos++];
             }
             if (k == (Byte)k7zID.CRC)
             {
                 zpi.crcdigests = ReadDigests(header, ref pos, numPackStreams);
+                k = header[pos++];
             }
 
             //End:
-            if (header[pos++] != (byte)k7zID.End)
+            if (k != (byte)k7zID.End)
                 throw new HPIException("Expected Ending!");
             zpi.end_position = pos;
             return zpi;
@@ -1062,11 +1068,20 @@ namespace HPIUtil.NET
                 {
                     //fast native lzma dll
                     Byte[] inbuffer = memoryseststream.ToArray();
-                    IntPtr inptr = System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(inbuffer, 0);
                     UInt64 buffersize = (UInt64)inbuffer.LongLength + 5120;
                     Byte[] outbuffer = new Byte[buffersize];
-                    IntPtr outptr = System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(outbuffer, 0);
-                    UInt64 outsize = lzma_compress(inptr, outptr, (UInt64)inbuffer.LongLength, buffersize);
+                    GCHandle inpin = GCHandle.Alloc(inbuffer, GCHandleType.Pinned);
+                    GCHandle outpin = GCHandle.Alloc(outbuffer, GCHandleType.Pinned);
+                    UInt64 outsize;
+                    try
+                    {
+                        outsize = lzma_compress(inpin.AddrOfPinnedObject(), outpin.AddrOfPinnedObject(), (UInt64)inbuffer.LongLength, buffersize);
+                    }
+                    finally
+                    {
+                        inpin.Free();
+                        outpin.Free();
+                    }
                     if (outsize == 0)
                         throw new HPIException("Something went wrong in the native LZMA encoder!");
                     streamsizes[i] = outsize;
@@ -1106,7 +1121,7 @@ namespace HPIUtil.NET
             buffer.WriteByte((Byte)k7zID.FilesInfo);
             WriteEncodedUInt64(buffer, (UInt64)archive.files.Count);
             buffer.WriteByte((Byte)k7zID.EmptyStream);
-            int tempval = archive.files.Count / 8 + 1;
+            int tempval = (archive.files.Count + 7) / 8;
             WriteEncodedUInt64(buffer, (UInt64)tempval);
             for (int i = 0; i < tempval; i++)
                 buffer.WriteByte(0x00);
