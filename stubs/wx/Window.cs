@@ -59,11 +59,16 @@ namespace wx
 		}
 
 		/// <summary>Calls OnInit, then runs the message loop while the top-level window is open.
-		/// When OnInit opened no window, it returns at once without touching the display.</summary>
+		/// When OnInit returns false, it returns at once; when it returns true without opening a
+		/// window, the loop runs on, as wxWidgets' does.</summary>
 		public void Run()
 		{
-			if (OnInit() && Window.TopWindow != null && !Window.TopWindow.IsDisposed)
+			if (!OnInit())
+				return;
+			if (Window.TopWindow != null && !Window.TopWindow.IsDisposed)
 				Application.Run(Window.TopWindow);
+			else
+				Application.Run();
 		}
 	}
 

@@ -50,7 +50,7 @@ namespace HPIEdit
 			VendorName = "JalriLix";
 
 			// Command line packing takes three arguments: -pack, a format name and an existing
-			// folder. It returns before any window is created.
+			// folder. It returns false before any window is created, so the program ends.
 			if(arguments.Length == 3) {				
 
 				switch(arguments[0]) {
@@ -77,13 +77,16 @@ namespace HPIEdit
 							// working directory, replacing any file already there.
 							Stream newarch = File.Open("NewArchive" + ext, FileMode.Create, FileAccess.Write);
 
-							arch.WriteFile(newarch, format);
+							try {
+								arch.WriteFile(newarch, format);
 
-							newarch.Flush();
-							newarch.Close();
-							arch.Dispose();
+								newarch.Flush();
+							} finally {
+								newarch.Close();
+								arch.Dispose();
+							}
 						
-							return true;
+							return false;
 						}
 						
 						break;

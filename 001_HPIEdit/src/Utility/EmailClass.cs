@@ -34,9 +34,10 @@ namespace Utility
 			string ServerName,
 			int Port)
 		{
-			// Sends one plain SMTP message step by step: greeting, EHLO, optional AUTH LOGIN,
-			// envelope, then data. Each reply is checked only for its status code, and any failure
-			// is stored in Err so the method returns false.
+			// Sends one SMTP message step by step: greeting, EHLO, STARTTLS where the server offers
+			// it, AUTH LOGIN only over that TLS link, envelope, then data. Each reply is checked
+			// only for its status code, and any failure is stored in Err so the method returns
+			// false.
 			ASCIIEncoding ASCII = new ASCIIEncoding();
 			NetworkClass Mailer = new NetworkClass();
 			string Holder = null;
@@ -68,7 +69,7 @@ namespace Utility
 					throw new Exception("Error Connecting to SMTP Server", Mailer.GetErr);
 				}
 
-				Mailer.SendData("ehlo\r\n");
+				Mailer.SendData("ehlo " + System.Net.Dns.GetHostName() + "\r\n");
 				
 				TimerNow = System.DateTime.Now;
 				TimerNow = TimerNow.AddSeconds(10);
@@ -87,38 +88,14 @@ namespace Utility
 					throw new Exception("Error Talking to SMTP Server", Mailer.GetErr);
 				}
 
-				Mailer.SendData("auth login\r\n");
-				
-				TimerNow = System.DateTime.Now;
-				TimerNow = TimerNow.AddSeconds(10);
-				do{}while(TimerNow > System.DateTime.Now & Mailer.DataWaiting == false);
-				ServerMsgs = null;
-				do
+				// The username and password go only over an encrypted link: where the server
+				// offers STARTTLS, TLS is started and the server greeted again; where it does not,
+				// no login is tried.
+				bool Secure = ServerMsgs.IndexOf("STARTTLS") != -1;
+				if(Secure)
 				{
-					Holder = Mailer.ReadData();
-					if(Holder!=null)
-					{
-						ServerMsgs+=Holder;
-					}
-				}while(Holder != null);
-				
-				// After auth login the server prompts in base64 for the username. A 502 reply,
-				// meaning authentication is disabled, skips the login and goes straight on to the
-				// envelope.
-				if(ServerMsgs.IndexOf("334 VXNlcm5hbWU6") == -1)
-				{
-					if(!ServerMsgs.StartsWith("502 Command is locally disabled"))
-					{
-						throw new Exception("Error Talking to SMTP Server", Mailer.GetErr);
-					}
-				}
-				else
-				{
-					// AUTH LOGIN expects the username and then the password, each base64 encoded
-					// from ASCII on its own line.
-					string Auth = Convert.ToBase64String(ASCII.GetBytes(username));
-					Mailer.SendData(Auth+"\r\n");
-				
+					Mailer.SendData("STARTTLS\r\n");
+
 					TimerNow = System.DateTime.Now;
 					TimerNow = TimerNow.AddSeconds(10);
 					do{}while(TimerNow > System.DateTime.Now & Mailer.DataWaiting == false);
@@ -131,14 +108,31 @@ namespace Utility
 							ServerMsgs+=Holder;
 						}
 					}while(Holder != null);
-					
-					if(ServerMsgs.IndexOf("334 UGFzc3dvcmQ6") == -1)
+					if(ServerMsgs.IndexOf("220") == -1 || !Mailer.StartTls(ServerName))
+					{
+						throw new Exception("Error Starting TLS with SMTP Server", Mailer.GetErr);
+					}
+
+					Mailer.SendData("ehlo " + System.Net.Dns.GetHostName() + "\r\n");
+
+					TimerNow = System.DateTime.Now;
+					TimerNow = TimerNow.AddSeconds(10);
+					do{}while(TimerNow > System.DateTime.Now & Mailer.DataWaiting == false);
+					ServerMsgs = null;
+					do
+					{
+						Holder = Mailer.ReadData();
+						if(Holder!=null)
+						{
+							ServerMsgs+=Holder;
+						}
+					}while(Holder != null);
+					if(ServerMsgs.IndexOf("250") == -1)
 					{
 						throw new Exception("Error Talking to SMTP Server", Mailer.GetErr);
 					}
 
-					string Auth2 = Convert.ToBase64String(ASCII.GetBytes(Password));
-					Mailer.SendData(Auth2+"\r\n");
+					Mailer.SendData("auth login\r\n");
 				
 					TimerNow = System.DateTime.Now;
 					TimerNow = TimerNow.AddSeconds(10);
@@ -152,11 +146,63 @@ namespace Utility
 							ServerMsgs+=Holder;
 						}
 					}while(Holder != null);
-					
-					// 235 is the only accepted authentication success code.
-					if(ServerMsgs.IndexOf("235") == -1)
+				
+					// After auth login the server prompts in base64 for the username. A 502 reply,
+					// meaning authentication is disabled, skips the login and goes straight on to the
+					// envelope.
+					if(ServerMsgs.IndexOf("334 VXNlcm5hbWU6") == -1)
 					{
-						throw new Exception("Error Authenticating to SMTP Server");
+						if(!ServerMsgs.StartsWith("502 Command is locally disabled"))
+						{
+							throw new Exception("Error Talking to SMTP Server", Mailer.GetErr);
+						}
+					}
+					else
+					{
+						// AUTH LOGIN expects the username and then the password, each base64 encoded
+						// from ASCII on its own line.
+						string Auth = Convert.ToBase64String(ASCII.GetBytes(username));
+						Mailer.SendData(Auth+"\r\n");
+				
+						TimerNow = System.DateTime.Now;
+						TimerNow = TimerNow.AddSeconds(10);
+						do{}while(TimerNow > System.DateTime.Now & Mailer.DataWaiting == false);
+						ServerMsgs = null;
+						do
+						{
+							Holder = Mailer.ReadData();
+							if(Holder!=null)
+							{
+								ServerMsgs+=Holder;
+							}
+						}while(Holder != null);
+					
+						if(ServerMsgs.IndexOf("334 UGFzc3dvcmQ6") == -1)
+						{
+							throw new Exception("Error Talking to SMTP Server", Mailer.GetErr);
+						}
+
+						string Auth2 = Convert.ToBase64String(ASCII.GetBytes(Password));
+						Mailer.SendData(Auth2+"\r\n");
+				
+						TimerNow = System.DateTime.Now;
+						TimerNow = TimerNow.AddSeconds(10);
+						do{}while(TimerNow > System.DateTime.Now & Mailer.DataWaiting == false);
+						ServerMsgs = null;
+						do
+						{
+							Holder = Mailer.ReadData();
+							if(Holder!=null)
+							{
+								ServerMsgs+=Holder;
+							}
+						}while(Holder != null);
+					
+						// 235 is the only accepted authentication success code.
+						if(ServerMsgs.IndexOf("235") == -1)
+						{
+							throw new Exception("Error Authenticating to SMTP Server");
+						}
 					}
 				}
 				
@@ -226,6 +272,9 @@ namespace Utility
 				
 				Mailer.SendData("Reply-To: "+ ReplyAddress + "\r\n");
 
+				// A blank line ends the headers.
+				Mailer.SendData("\r\n");
+
 				// A line holding a single dot inside the message would end the data early, because
 				// no dot stuffing is done.
 				Mailer.SendData(message+"\r\n");
@@ -257,6 +306,7 @@ namespace Utility
 			catch(Exception e)
 			{
 				Err = new Exception("Error Sending Email", e);
+				Mailer.DisConnect();
 				return false;
 			}
 		}

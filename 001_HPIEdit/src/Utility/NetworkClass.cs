@@ -1,4 +1,5 @@
 using System;
+using System.Net.Security;
 using System.Net.Sockets;
 
 namespace Utility
@@ -10,12 +11,14 @@ namespace Utility
 	public class NetworkClass
 	{
 		private NetworkStream TheStream;
+		// Once TLS is started, reads and writes go through this stream.
+		private SslStream TheSslStream;
 		private Exception Err = new Exception("No Error");
 		/// <summary>
 		/// A TcpClient cannot be reused after Close, so each new connection needs a new
 		/// NetworkClass.
 		/// </summary>
-		private TcpClient TheClient = new TcpClient();
+		private TcpClient TheClient;
 
 		/// <summary>
 		/// Network Class Constructor
@@ -58,6 +61,25 @@ namespace Utility
 		}
 
 		/// <summary>
+		/// Starts TLS on the open connection; the server's certificate must be valid for ServerName.
+		/// </summary>
+		/// <returns>True if TLS is on, can get error code if false by calling GetErr</returns>
+		public bool StartTls(string ServerName)
+		{
+			try
+			{
+				TheSslStream = new SslStream(TheStream);
+				TheSslStream.AuthenticateAsClient(ServerName);
+				return true;
+			}
+			catch(Exception e)
+			{
+				Err = new Exception("TLS Error", e);
+				return false;
+			}
+		}
+
+		/// <summary>
 		/// Reads data from an open connection if data is available.
 		/// </summary>
 		/// <returns>null if no data or error, otherwise data read if any.</returns>
@@ -79,7 +101,7 @@ namespace Utility
 					return null;
 				}
 				TheReadBytes = new byte[TheClient.ReceiveBufferSize];
-				TheStream.Read(TheReadBytes, 0, TheReadBytes.Length);
+				(TheSslStream != null ? (System.IO.Stream)TheSslStream : TheStream).Read(TheReadBytes, 0, TheReadBytes.Length);
 				// The whole buffer is decoded, not just the bytes read, so the text may end in
 				// trailing NUL characters. The reply checks use IndexOf, which still works with
 				// them.
@@ -110,7 +132,7 @@ namespace Utility
 				}
 				// ASCII encoding turns any non-ASCII characters into '?'.
 				TheData = TheReader.GetBytes(Data);
-				TheStream.Write(TheData, 0, TheData.GetLength(0));
+				(TheSslStream != null ? (System.IO.Stream)TheSslStream : TheStream).Write(TheData, 0, TheData.GetLength(0));
 				return true;
 			}
 			catch(Exception e)
