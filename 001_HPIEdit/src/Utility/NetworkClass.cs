@@ -11,8 +11,8 @@ namespace Utility
 	public class NetworkClass
 	{
 		private NetworkStream TheStream;
-		// Once TLS is started, reads and writes go through this stream.
-		private SslStream TheSslStream;
+		// Reads and writes go through this stream: TheStream, or the TLS stream over it.
+		private System.IO.Stream TheDataStream;
 		private Exception Err = new Exception("No Error");
 		/// <summary>
 		/// A TcpClient cannot be reused after Close, so each new connection needs a new
@@ -51,6 +51,7 @@ namespace Utility
 			{
 				TheClient.Connect(ServerName, Port);
 				TheStream = TheClient.GetStream();
+				TheDataStream = TheStream;
 				return true;
 			}
 			catch(Exception e)
@@ -68,8 +69,9 @@ namespace Utility
 		{
 			try
 			{
-				TheSslStream = new SslStream(TheStream);
-				TheSslStream.AuthenticateAsClient(ServerName);
+				SslStream Tls = new SslStream(TheStream);
+				Tls.AuthenticateAsClient(ServerName);
+				TheDataStream = Tls;
 				return true;
 			}
 			catch(Exception e)
@@ -101,7 +103,7 @@ namespace Utility
 					return null;
 				}
 				TheReadBytes = new byte[TheClient.ReceiveBufferSize];
-				(TheSslStream != null ? (System.IO.Stream)TheSslStream : TheStream).Read(TheReadBytes, 0, TheReadBytes.Length);
+				TheDataStream.Read(TheReadBytes, 0, TheReadBytes.Length);
 				// The whole buffer is decoded, not just the bytes read, so the text may end in
 				// trailing NUL characters. The reply checks use IndexOf, which still works with
 				// them.
@@ -132,7 +134,7 @@ namespace Utility
 				}
 				// ASCII encoding turns any non-ASCII characters into '?'.
 				TheData = TheReader.GetBytes(Data);
-				(TheSslStream != null ? (System.IO.Stream)TheSslStream : TheStream).Write(TheData, 0, TheData.GetLength(0));
+				TheDataStream.Write(TheData, 0, TheData.GetLength(0));
 				return true;
 			}
 			catch(Exception e)
