@@ -49,16 +49,16 @@ namespace HPIUtil.NET
 		{
 			switch (writetype) 
 			{
-				case 1:
+				case HpiUtil.HPI_TA:
 					HPI1.ExecWriteFile (instream, compression, this, callback);
 					break;
-				case 2:
+				case HpiUtil.HPI_TAK:
 					HPI2.ExecWriteFile (instream, compression, this);
 					break;
-				case 3:
+				case HpiUtil.ZIP:
 					Zip.ExecWriteFile (instream, this, callback);
 					break;
-				case 4:
+				case HpiUtil.SEVENZIP:
 					Zip7.ExecWriteFile (instream, this, compression);
 					break;
 			}

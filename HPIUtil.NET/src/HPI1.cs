@@ -14,7 +14,7 @@ namespace HPIUtil.NET
 
 		internal HPI1(Stream file, IHpiUtilCallback callback):base(file, callback)
 		{
-			filetype=1;
+			filetype=HpiUtil.HPI_TA;
 
 			file.Seek(8, 0);
 			byte[] temp = new byte[12];
@@ -54,14 +54,14 @@ namespace HPIUtil.NET
 
 		internal HPI1(IHpiUtilCallback callback):base(callback)
 		{
-			filetype = 1;
+			filetype = HpiUtil.HPI_TA;
 
 			root = new HPI1_Dir("root", null, this);
 		}
 
 		internal static void ExecWriteFile(Stream filestream, short compression, Archive archive, IHpiUtilCallback callback)
 		{
-			callback.StartCompression(SubFile.COMPRESSION_ZLIB);
+			callback.StartCompression(HpiUtil.DEFLATE);
 			callback.SetNumFiles(archive.files.Count);
 
 			// calculate the length of the entries and file headers
@@ -92,8 +92,8 @@ namespace HPIUtil.NET
 			CreateHeader(archive.Root, true, Entries, FileHeaders, FileData, startposition, entrieslength, compression, callback);
 
 			// write the last bit of shit to the file
-			byte[] bla = Encoding.ASCII.GetBytes("Created with HPIUtil.NET by Example Author (author@mail.example) - Total Annihilation Copyright 1997 Cavedog Entertainment");
-			FileData.Write(bla, 0, bla.Length);
+			byte[] comment = Encoding.ASCII.GetBytes("Created with HPIUtil.NET by Example Author (author@mail.example) - Total Annihilation Copyright 1997 Cavedog Entertainment");
+			FileData.Write(comment, 0, comment.Length);
 			FileData.Flush();
 
 			// write the opening entries
@@ -241,18 +241,18 @@ namespace HPIUtil.NET
 			HPI1.FileHeader fileheader = new HPI1.FileHeader();
 			fileheader.offset = (int)(filestream.Position- startposition);
 			fileheader.filesize = file.Size;
-			fileheader.flag = compression_method >= SubFile.COMPRESSION_ZLIB ? 2 : 0;
+			fileheader.flag = compression_method >= SubFile.COMPRESSION_ZLIB ? SubFile.COMPRESSION_ZLIB : SubFile.COMPRESSION_NONE;
 
 			fileheaders.Write(fileheader.Data, 0, fileheader.Length);
-			byte[] tmpstream;
+			byte[] buffer;
 
 			if (file.readmethod == SubFile.DECOMPRESS 
-				&& file.Archive.FileType == 1 
+				&& file.Archive.FileType == HpiUtil.HPI_TA 
 				&& ((HPI1)file.Archive).decryptkey == 0
 				&& file.Compression == SubFile.COMPRESSION_ZLIB)
 			{
-				tmpstream = ((HPI1_File)file).ReadRawData();
-				filestream.Write(tmpstream,0,tmpstream.Length);
+				buffer = ((HPI1_File)file).ReadRawData();
+				filestream.Write(buffer,0,buffer.Length);
 			}
 			else
 			{
@@ -264,7 +264,8 @@ namespace HPIUtil.NET
 				long chunkheader_pointer = filestream.Position;
 				filestream.Seek(numchunks * 4, SeekOrigin.Current);
 				int[] chunksizes = new int[numchunks];
-				buffersize = filedata.Read(tmpstream = new byte[65536], 0, 65536);
+				buffer = new byte[65536];
+				buffersize = filedata.Read(buffer, 0, 65536);
 				// an empty file has no chunks
 				if (buffersize == 0)
 					return;
@@ -285,13 +286,13 @@ namespace HPIUtil.NET
 					#region Compress Chunk
 					switch (compression_method)
 					{
-						case 1:
+						case SubFile.COMPRESSION_LZ77:
 							throw new HPIException("LZ77 Compression is not available");
-						case 2:
-							deflated = HPI2.CompressZLIB(buffersize, tmpstream, false, ref newsize);
+						case SubFile.COMPRESSION_ZLIB:
+							deflated = HPI2.CompressZLIB(buffersize, buffer, false, ref newsize);
 							break;
-						case 3:
-							deflated = HPI2.CompressZLIB(buffersize, tmpstream, true, ref newsize);
+						case SubFile.COMPRESSION_ZLIB_NATIVE:
+							deflated = HPI2.CompressZLIB(buffersize, buffer, true, ref newsize);
 							break;
 						default:
 							throw new HPIException("Unknown Compression");
@@ -324,23 +325,23 @@ namespace HPIUtil.NET
 					// chunklength-field 
 					chunksizes[chunknum] = newsize + 19;
 
-					buffersize = filedata.Read(tmpstream,0,65536);
+					buffersize = filedata.Read(buffer,0,65536);
 					chunknum++;
 
 				}while (buffersize>0);
 				
 				filestream.Flush();
-				long compstep = filestream.Position;				
+				long endposition = filestream.Position;				
 
 				filestream.Seek(chunkheader_pointer, 0);
 				for (int x=0;x<numchunks;x++)
 				{
-					tmpstream = BitConverter.GetBytes(chunksizes[x]);
-					filestream.Write(tmpstream, 0, 4);
+					buffer = BitConverter.GetBytes(chunksizes[x]);
+					filestream.Write(buffer, 0, 4);
 				}
 
 				filestream.Flush();
-				filestream.Seek(compstep, 0);
+				filestream.Seek(endposition, 0);
 
 				filedata.Close();
 			}

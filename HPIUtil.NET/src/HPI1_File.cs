@@ -59,9 +59,9 @@ namespace HPIUtil.NET
 
 		public void ExecReadData(Stream instream)
 		{
-			if (this.archive.Callback.Action != 2)
+			if (this.archive.Callback.Action != HpiUtil.DEFLATE)
 			{
-				this.archive.Callback.StartCompression(1);
+				this.archive.Callback.StartCompression(HpiUtil.INFLATE);
 				this.archive.Callback.SetNumFiles(1);
 				this.archive.Callback.CompressionProgress(this.Name);
 			}
@@ -72,7 +72,7 @@ namespace HPIUtil.NET
 			
 			switch (flag)
 			{
-				case 0x00:
+				case SubFile.COMPRESSION_NONE:
 					byte[] uncompfile = new byte[2048];
 					int readsize = 0;
 					int pos = datapointer;
@@ -97,8 +97,8 @@ namespace HPIUtil.NET
 					}
 
 					break;
-				case 0x01:
-				case 0x02:
+				case SubFile.COMPRESSION_LZ77:
+				case SubFile.COMPRESSION_ZLIB:
 					PrepareDecom(true);
 					break;
 
@@ -108,7 +108,7 @@ namespace HPIUtil.NET
 
 			decomfile = new MemoryStream();
 
-			if (this.archive.Callback.Action != 2)
+			if (this.archive.Callback.Action != HpiUtil.DEFLATE)
 				this.archive.Callback.EndCompression();
 		}
 
@@ -172,7 +172,6 @@ namespace HPIUtil.NET
 					int chunk_size = BitConverter.ToInt32(compressed, 7);
 					if (chunk_size < 0 || chunk_size > compressed.Length - 19)
 						throw new HPIException("Invalid Chunk");
-					BitConverter.ToInt32(compressed, 11);
 					int chunkchecksum = BitConverter.ToInt32(compressed, 15);
 					
 					// validate checksum in chunk header
@@ -198,10 +197,10 @@ namespace HPIUtil.NET
 					
 					switch (compression_method)
 					{
-						case 1:
+						case SubFile.COMPRESSION_LZ77:
 							HPI2.DecompressLZ77(decomfile, compressed, 19);
 							break;
-						case 2:
+						case SubFile.COMPRESSION_ZLIB:
 							HPI2.DecompressZLIB(decomfile, compressed, 19, compressed.Length-19);
 							break;
 						default:

@@ -113,11 +113,11 @@ namespace HPIUtil.NET
                     throw new HPIException("Checksum failed");
                 }
                 MemoryStream memstream = new MemoryStream();
-                if (method == HpiUtil.INFLATE)
+                if (method == SubFile.COMPRESSION_LZ77)
                 {
                     DecompressLZ77(memstream, block, 19);
                 }
-                else if (method == HpiUtil.DEFLATE)
+                else if (method == SubFile.COMPRESSION_ZLIB)
                 {
                     DecompressZLIB(memstream, block, 19, c_length);
                 }
@@ -143,16 +143,16 @@ namespace HPIUtil.NET
             instream.Write(data, start_offset, c_length);
             instream.Flush();
             instream.Seek(0, SeekOrigin.Begin);
-            ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream i = new ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream(instream);
+            ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream inflater = new ICSharpCode.SharpZipLib.Zip.Compression.Streams.InflaterInputStream(instream);
             byte[] buffer = new byte[2048];
             int count = 1;
             while (count != 0)
             {
-                count = i.Read(buffer, 0, 2048);
+                count = inflater.Read(buffer, 0, 2048);
                 s.Write(buffer, 0, count);
             }
             s.Flush();
-            i.Close();
+            inflater.Close();
             instream.Close();
         }
 
@@ -344,7 +344,7 @@ namespace HPIUtil.NET
         private static void EncodeAndWriteBlock(BinaryWriter stream, byte[] data, short compression_method)
         {
             int complen = 0;
-            byte[] compressed = CompressZLIB(data.Length, data, (compression_method == 3), ref complen);
+            byte[] compressed = CompressZLIB(data.Length, data, (compression_method == SubFile.COMPRESSION_ZLIB_NATIVE), ref complen);
             stream.Write(System.Text.Encoding.ASCII.GetBytes("SQSH"));
             stream.Write(new byte[] { 2, 2, 0 });
             stream.Write(complen);
@@ -535,7 +535,7 @@ namespace HPIUtil.NET
             }
             else
             {
-                if (archive.Callback.Action != 2)
+                if (archive.Callback.Action != HpiUtil.DEFLATE)
                 { // not compression
                     archive.Callback.StartCompression(HpiUtil.INFLATE);
                     archive.Callback.SetNumFiles(1);
@@ -552,7 +552,6 @@ namespace HPIUtil.NET
                     throw new HPIException("Invalid Chunk Header");
                 }
 
-                // algorithm 1 = lz77, 2 = zlib
                 int algorithm = compressed[5];
                 bool encrypted = (compressed[6] == 1);
                 int c_length = System.BitConverter.ToInt32(compressed, 7);
@@ -575,15 +574,15 @@ namespace HPIUtil.NET
                 {
                     throw new HPIException("Checksum failed");
                 }
-                if (algorithm == 1)
+                if (algorithm == SubFile.COMPRESSION_LZ77)
                 {
                     HPI2.DecompressLZ77(instream, compressed, 19);
                 }
-                else if (algorithm == 2)
+                else if (algorithm == SubFile.COMPRESSION_ZLIB)
                 {
                     HPI2.DecompressZLIB(instream, compressed, 19, c_length);
                 }
-                if (archive.Callback.Action != 2)
+                if (archive.Callback.Action != HpiUtil.DEFLATE)
                 { // not compression
                     archive.Callback.EndCompression();
                 }

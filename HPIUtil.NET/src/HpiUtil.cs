@@ -93,13 +93,13 @@ namespace HPIUtil.NET
         {
             switch (type)
             {
-                case 1:
+                case HPI_TA:
                     return new HPI1(callback);
-                case 2:
+                case HPI_TAK:
                     return new HPI2(callback);
-                case 3:
+                case ZIP:
                     return new Zip(callback);
-                case 4:
+                case SEVENZIP:
                     return new Zip7(callback);
                 default:
                     throw new HPIException("Format not implemented!");

@@ -61,16 +61,16 @@ namespace HPIUtil.NET
 			}
 			switch (archive.FileType) 
 			{
-				case 1:
+				case HpiUtil.HPI_TA:
 					((HPI1_File)this).ExecReadData(instream);
 					break;
-				case 2:
+				case HpiUtil.HPI_TAK:
 					((HPI2_File)this).ExecReadData(instream);
 					break;
-				case 3:
+				case HpiUtil.ZIP:
 					((Zip_File)this).ExecReadData(instream);
 					break;
-				case 4:
+				case HpiUtil.SEVENZIP:
 					((Zip7_File)this).ExecReadData(instream);
 					break;
 			}

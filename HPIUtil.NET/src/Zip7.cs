@@ -198,15 +198,15 @@ namespace HPIUtil.NET
                 }
                 else if (zsi.unpackinfo.folders[0].coders[0].method[0] == 0x00)
                 {
-                    Byte[] data2 = new Byte[4048];
+                    Byte[] buffer = new Byte[4048];
                     Int64 bytes_read_total = 0;
                     while (true)
                     {
                         Int64 bytes_to_read = Math.Min(packsize - bytes_read_total, 4048);
-                        int bytes_read = file.Read(data2, 0, (int)bytes_to_read);
+                        int bytes_read = file.Read(buffer, 0, (int)bytes_to_read);
                         if (bytes_read == 0)
                             break;
-                        stream.Write(data2, 0, bytes_read);
+                        stream.Write(buffer, 0, bytes_read);
                         bytes_read_total += bytes_read;
                     }
                 }
@@ -216,7 +216,7 @@ namespace HPIUtil.NET
                 if (zsi.unpackinfo.digests[0] != 0 && !CRC.VerifyDigest(zsi.unpackinfo.digests[0], stream.ToArray(), 0, (UInt32)stream.Length))
                     throw new HPIException("CRC Checksum failed, archive might be damaged");
                 header = stream.ToArray();
-                this.archiveheader = ReadHeader(stream.ToArray(), 0);
+                this.archiveheader = ReadHeader(header, 0);
             }
             else
                 throw new HPIException("Wrong Header!");
@@ -237,30 +237,30 @@ namespace HPIUtil.NET
                 tmppos += this.archiveheader.main_streamsinfo.packinfo.packsizes[i];
             }
 
-            UInt64 sie = 0; UInt64 t2 = 0;
+            UInt64 streamindex = 0; UInt64 folderindex = 0;
             this.fileindextofolderindexmap = new ulong[this.archiveheader.filesinfo.numfiles];
             this.folderstartfileindex = new ulong[this.archiveheader.main_streamsinfo.unpackinfo.numfolders];
             for (ulong i = 0; i < this.archiveheader.filesinfo.numfiles; i++)
             {
                 if (this.archiveheader.filesinfo.files[i].isemptystream)
                 {
-                    if (sie == 0)
+                    if (streamindex == 0)
                     {
                         //Emptystream
-                        this.fileindextofolderindexmap[i] = 0xffffffffffffffff;
+                        this.fileindextofolderindexmap[i] = UInt64.MaxValue;
                         continue;
                     }
                 }
 
-                if (sie == 0)
+                if (streamindex == 0)
                 {
                     while (true)
                     {
-                        if (t2 >= this.archiveheader.main_streamsinfo.unpackinfo.numfolders)
+                        if (folderindex >= this.archiveheader.main_streamsinfo.unpackinfo.numfolders)
                             throw new HPIException("Unknown error in archive");
-                        this.folderstartfileindex[t2] = i;
-                        if (this.archiveheader.main_streamsinfo.unpackinfo.folders[t2].numunpackstreamsinfolder == 0)
-                            t2++;
+                        this.folderstartfileindex[folderindex] = i;
+                        if (this.archiveheader.main_streamsinfo.unpackinfo.folders[folderindex].numunpackstreamsinfolder == 0)
+                            folderindex++;
                         else
                         {
                             //No more checking folders
@@ -268,14 +268,14 @@ namespace HPIUtil.NET
                         }
                     }
                 }
-                this.fileindextofolderindexmap[i] = t2;
+                this.fileindextofolderindexmap[i] = folderindex;
                 if (!this.archiveheader.filesinfo.files[i].isemptystream)//Emptystream is emptyfolder
                 {
-                    sie++;
-                    if (sie >= this.archiveheader.main_streamsinfo.unpackinfo.folders[t2].numunpackstreamsinfolder)
+                    streamindex++;
+                    if (streamindex >= this.archiveheader.main_streamsinfo.unpackinfo.folders[folderindex].numunpackstreamsinfolder)
                     {
-                        t2++;
-                        sie = 0;
+                        folderindex++;
+                        streamindex = 0;
                     }
                 }
             }
@@ -289,7 +289,7 @@ namespace HPIUtil.NET
                 UInt64 fileid = i;
                 UInt64 folderid = this.fileindextofolderindexmap[fileid];
                 //if we have no folderid, the filesize is 0
-                if (folderid != 0xffffffffffffffff)
+                if (folderid != UInt64.MaxValue)
                 {
                     UInt64 folderstartpackstreamid = this.folderstartpackstreamindex[folderid];
                     Int64 compressedSize = 0;
@@ -329,7 +329,7 @@ namespace HPIUtil.NET
         public Boolean ReadFile(UInt64 fileid, System.IO.Stream targetstream)
         {
             UInt64 folderid = this.fileindextofolderindexmap[fileid];
-            if(folderid == 0xffffffffffffffff)
+            if(folderid == UInt64.MaxValue)
                 return false;//not an error, empty stream
             
             UInt64 folderstartpackstreamid = this.folderstartpackstreamindex[folderid];
@@ -374,7 +374,7 @@ namespace HPIUtil.NET
                         while (true)
                         {
                             UInt64 remaininginfile = (UInt64)Math.Max(0, this.file.Length - this.file.Position);
-                            int bytestoread = (int)Math.Min(Math.Min(2147483647, packedsize - total_bytes_read), remaininginfile);
+                            int bytestoread = (int)Math.Min(Math.Min(Int32.MaxValue, packedsize - total_bytes_read), remaininginfile);
                             Byte[] tmpbuffer = new Byte[bytestoread];
                             int bytesread = this.file.Read(tmpbuffer, 0, bytestoread);
                             if (bytesread == 0)
@@ -561,23 +561,23 @@ namespace HPIUtil.NET
                             else
                             {
                                 //Filename stuff
-                                int zerokills;
-                                int myLet = 0;
+                                int nameend;
+                                int namelength = 0;
                                 for (ulong i = 0; i < numfiles; i++)
                                 {
-                                    zerokills = pos;
-                                    //search zerokills
-                                    while (data[zerokills] != 0x00 || data[zerokills + 1] != 0x00)
-                                        zerokills += 2;
+                                    nameend = pos;
+                                    //search the terminating zero character
+                                    while (data[nameend] != 0x00 || data[nameend + 1] != 0x00)
+                                        nameend += 2;
 
-                                    myLet = zerokills - pos;
+                                    namelength = nameend - pos;
 
                                     System.Text.UnicodeEncoding unicoder = new System.Text.UnicodeEncoding();
-                                    char[] chars = new char[myLet / 2];
-                                    unicoder.GetChars(data, pos, myLet, chars, 0);
+                                    char[] chars = new char[namelength / 2];
+                                    unicoder.GetChars(data, pos, namelength, chars, 0);
 
                                     fi.files[i].name = new String(chars);
-                                    pos += myLet + 1;
+                                    pos += namelength + 1;
                                     if (data[pos++] != 0x00)
                                         throw new HPIException("Something's gone wrong with reading the filenames");
                                 }
@@ -603,39 +603,39 @@ namespace HPIUtil.NET
         }
         static DecodedUInt64 GetDecodedUInt64(Byte[] bytes, int offset)
         {
-            for (Int16 offset2 = 7; offset2 >= 0; offset2--)
+            for (Int16 bit = 7; bit >= 0; bit--)
             {
-                int mask = (int)Math.Pow(2, offset2);
+                int mask = (int)Math.Pow(2, bit);
                 if ((mask & bytes[offset]) == 0)
                 {
                     int value = 0;
-                    for (int j = offset2 - 1; j >= 0; j--)
+                    for (int j = bit - 1; j >= 0; j--)
                     {
                         value += (int)Math.Pow(2, j);
                     }
                     Byte[] copy = new Byte[8];
-                    copy[7 - offset2] = (Byte)(value & bytes[offset]);
-                    for (int i = 0; i < 7 - offset2; i++)
+                    copy[7 - bit] = (Byte)(value & bytes[offset]);
+                    for (int i = 0; i < 7 - bit; i++)
                     {
                         copy[i] = bytes[i + offset + 1];
                     }
 
-                    DecodedUInt64 temp2 = new DecodedUInt64();
-                    temp2.value = BitConverter.ToUInt64(copy, 0);
-                    temp2.nr_of_bytes = (Int16)(8 - offset2);
-                    return temp2;
+                    DecodedUInt64 decoded = new DecodedUInt64();
+                    decoded.value = BitConverter.ToUInt64(copy, 0);
+                    decoded.nr_of_bytes = (Int16)(8 - bit);
+                    return decoded;
                 }
             }
             {                
-                DecodedUInt64 temp2 = new DecodedUInt64();
-                temp2.nr_of_bytes = 9;
+                DecodedUInt64 decoded = new DecodedUInt64();
+                decoded.nr_of_bytes = 9;
                 {
                     Byte[] copy = new Byte[8];
                     for (int j = 0; j < 8; j++)
                         copy[j] = bytes[j + offset + 1];
-                    temp2.value = BitConverter.ToUInt64(copy, 0);
+                    decoded.value = BitConverter.ToUInt64(copy, 0);
                 }
-                return temp2;
+                return decoded;
             }
         }
         static zStreamsInfo ReadStreamsInfo(Byte[] header, int pos)
@@ -756,23 +756,22 @@ namespace HPIUtil.NET
 
         static UInt32[] ReadDigests(Byte[] data, ref int pos, UInt64 numcrcs)
         {
-            int tempsisisi;
             if (pos < 0 || pos > data.Length || numcrcs > (UInt64)(data.Length - pos) * 8)
                 throw new HPIException("Invalid number of digests in archive header!");
-            pos = (tempsisisi = pos) + 1; Boolean btemp = data[tempsisisi] != 0;
+            Boolean alldefined = data[pos++] != 0;
             Boolean[] digestsDefined = new bool[numcrcs];
             UInt32[] digests = new uint[numcrcs];
-            if (!btemp)
+            if (!alldefined)
             {
-                byte allDefined = 0;
+                byte definedbits = 0;
                 Int32 mask = 0;
                 for (UInt64 i = 0; i < numcrcs; i++)
                 {
                     if (mask == 0)
                     {
-                        pos = (tempsisisi = pos) + 1; allDefined = data[tempsisisi];
+                        definedbits = data[pos++];
                     }
-                    digestsDefined[i] = ((0x80 >> mask) & allDefined) != 0;
+                    digestsDefined[i] = ((0x80 >> mask) & definedbits) != 0;
                     mask++;
                     if (mask == 8)
                         mask = 0;
@@ -781,7 +780,7 @@ namespace HPIUtil.NET
 
             for (UInt64 i = 0; i < numcrcs; i++)
             {
-                if (btemp || digestsDefined[i])
+                if (alldefined || digestsDefined[i])
                 {
                     digests[i] = BitConverter.ToUInt32(data, pos);
                     pos = pos + 4;
@@ -842,9 +841,9 @@ namespace HPIUtil.NET
             if (header[pos++] == (Byte)k7zID.CRC)
             {
                zui.digests = ReadDigests(header, ref pos, numfolders);
-               int k2 = header[pos++];
-               if (k2 != (int)k7zID.End)
-                   throw new HPIException("End expected, got " + k2.ToString());
+               int id = header[pos++];
+               if (id != (int)k7zID.End)
+                   throw new HPIException("End expected, got " + id.ToString());
             }
 
             zui.end_position = pos;
@@ -856,15 +855,15 @@ namespace HPIUtil.NET
             DecodedUInt64 d, c;
             d = GetDecodedUInt64(header, pos);
             pos += d.nr_of_bytes;
-            UInt64 myPackPos = d.value;
-            zpi.position = myPackPos;
+            UInt64 packpos = d.value;
+            zpi.position = packpos;
             
             c = GetDecodedUInt64(header, pos);
             pos += c.nr_of_bytes;
             UInt64 numPackStreams = CheckCount(c.value, header, pos);
             zpi.numpackstreams = numPackStreams;
-            Byte k = header[pos++];
-            if (k == (Byte)k7zID.Size)
+            Byte id = header[pos++];
+            if (id == (Byte)k7zID.Size)
             {
                 zpi.packsizes = new ulong[numPackStreams];
                 for (ulong i = 0; i < numPackStreams; i++)
@@ -874,16 +873,16 @@ namespace HPIUtil.NET
                     UInt64 size = d.value;
                     zpi.packsizes[i] = size;
                 }
-                k = header[pos++];
+                id = header[pos++];
             }
-            if (k == (Byte)k7zID.CRC)
+            if (id == (Byte)k7zID.CRC)
             {
                 zpi.crcdigests = ReadDigests(header, ref pos, numPackStreams);
-                k = header[pos++];
+                id = header[pos++];
             }
 
             //End:
-            if (k != (byte)k7zID.End)
+            if (id != (byte)k7zID.End)
                 throw new HPIException("Expected Ending!");
             zpi.end_position = pos;
             return zpi;
@@ -1008,43 +1007,31 @@ namespace HPIUtil.NET
             HeaderBuffer.WriteByte((Byte)k7zID.End);
 
             //Write FileHeader and further data
-            MemoryStream oink = new MemoryStream();
+            MemoryStream startheader = new MemoryStream();
             ulong TotalPackSize = 0;
             foreach (ulong l in StreamSizes)
                 TotalPackSize += l;
-            {
-                byte[] data = BitConverter.GetBytes(TotalPackSize);
-                {
-                    byte[] data1 = BitConverter.GetBytes((UInt64)HeaderBuffer.Length);
-                    {
-                        //CRC auf PackedHeader
-                        byte[] data2 = BitConverter.GetBytes(CRC.CalculateDigest(HeaderBuffer.ToArray(), 0, (UInt32)HeaderBuffer.Length));
-                        oink.Write(data, 0, 8);
-                        oink.Write(data1, 0, 8);
-                        oink.Write(data2, 0, 4);
-                        {
-                            byte[] data3 = BitConverter.GetBytes(CRC.CalculateDigest(oink.ToArray(), 0, (UInt32)oink.Length));
-                            HeaderBuffer.WriteTo(instream);
-                            HeaderBuffer.Close();
-                            {
-                                byte[] final = Encoding.ASCII.GetBytes("Created with HPIUtil.NET by Jane Doe (jane.doe@mail.example)");
-                                instream.Write(final, 0, final.Length);
+            byte[] headeroffset = BitConverter.GetBytes(TotalPackSize);
+            byte[] headersize = BitConverter.GetBytes((UInt64)HeaderBuffer.Length);
+            //CRC auf PackedHeader
+            byte[] headercrc = BitConverter.GetBytes(CRC.CalculateDigest(HeaderBuffer.ToArray(), 0, (UInt32)HeaderBuffer.Length));
+            startheader.Write(headeroffset, 0, 8);
+            startheader.Write(headersize, 0, 8);
+            startheader.Write(headercrc, 0, 4);
+            byte[] startheadercrc = BitConverter.GetBytes(CRC.CalculateDigest(startheader.ToArray(), 0, (UInt32)startheader.Length));
+            HeaderBuffer.WriteTo(instream);
+            HeaderBuffer.Close();
+            byte[] comment = Encoding.ASCII.GetBytes("Created with HPIUtil.NET by Jane Doe (jane.doe@mail.example)");
+            instream.Write(comment, 0, comment.Length);
 
-                                instream.Seek(headerpos, SeekOrigin.Begin);
-                                {
-                                    byte[] signature = { 0x37, 0x7A, 0xBC, 0xAF, 0x27, 0x1C, 0x00, 0x02 };
-                                    instream.Write(signature, 0, 8);
-                                    instream.Write(data3, 0, 4);
-                                    oink.WriteTo(instream);
-                                    oink.Close();
-                                    //finished.
-                                    archive.Callback.EndCompression();
-                                }
-                            }
-                        }
-                    }
-                }
-            }
+            instream.Seek(headerpos, SeekOrigin.Begin);
+            byte[] signature = { 0x37, 0x7A, 0xBC, 0xAF, 0x27, 0x1C, 0x00, 0x02 };
+            instream.Write(signature, 0, 8);
+            instream.Write(startheadercrc, 0, 4);
+            startheader.WriteTo(instream);
+            startheader.Close();
+            //finished.
+            archive.Callback.EndCompression();
         }//ExecWriteFile7Z
 
         static void CompressFiles(HPIUtil.NET.Archive archive, System.IO.Stream instream, 
@@ -1058,16 +1045,16 @@ namespace HPIUtil.NET
             for (int i = 0; i < archive.files.Count; i++)
             {
                 archive.Callback.CompressionProgress(((SubFile)archive.files[i]).Name);
-                System.IO.MemoryStream memoryseststream = new System.IO.MemoryStream();
+                System.IO.MemoryStream filedata = new System.IO.MemoryStream();
 
-                ((SubFile)archive.files[i]).ReadData(memoryseststream);
-                memoryseststream.Seek(0, SeekOrigin.Begin);
-                unpackcrcs[i] = SevenZip.CRC.CalculateDigest(memoryseststream.ToArray(), 0, (UInt32)memoryseststream.Length);
+                ((SubFile)archive.files[i]).ReadData(filedata);
+                filedata.Seek(0, SeekOrigin.Begin);
+                unpackcrcs[i] = SevenZip.CRC.CalculateDigest(filedata.ToArray(), 0, (UInt32)filedata.Length);
                 //encode with lzma
-                if (compression_method == 0x04)
+                if (compression_method == SubFile.COMPRESSION_LZMA_NATIVE)
                 {
                     //fast native lzma dll
-                    Byte[] inbuffer = memoryseststream.ToArray();
+                    Byte[] inbuffer = filedata.ToArray();
                     UInt64 buffersize = (UInt64)inbuffer.LongLength + 5120;
                     Byte[] outbuffer = new Byte[buffersize];
                     GCHandle inpin = GCHandle.Alloc(inbuffer, GCHandleType.Pinned);
@@ -1096,9 +1083,9 @@ namespace HPIUtil.NET
                     System.IO.MemoryStream ostream = new System.IO.MemoryStream();
 
                     SevenZip.Compression.LZMA.Encoder enc = new SevenZip.Compression.LZMA.Encoder();
-                    enc.Code(memoryseststream, ostream, memoryseststream.Length, 0, null);
+                    enc.Code(filedata, ostream, filedata.Length, 0, null);
 
-                    memoryseststream.Close();
+                    filedata.Close();
                     streamsizes[i] = (UInt64)ostream.Length;
                     ostream.WriteTo(instream);
                     ostream.Close();
@@ -1147,8 +1134,8 @@ namespace HPIUtil.NET
             WriteEncodedUInt64(buffer, packpos); //Position where packedstreams are begin
             WriteEncodedUInt64(buffer, (UInt64)streamsizes.Length); //Number of packedstreams
             buffer.WriteByte((Byte)k7zID.Size);
-            foreach (UInt64 sss in streamsizes)
-                WriteEncodedUInt64(buffer, sss); //The sizes!
+            foreach (UInt64 size in streamsizes)
+                WriteEncodedUInt64(buffer, size); //The sizes!
             buffer.WriteByte((Byte)k7zID.End);
         }
 
@@ -1195,14 +1182,14 @@ namespace HPIUtil.NET
         static void WriteEncodedUInt64(Stream s, UInt64 value)
         {
             Byte[] buffer;
-            if (value <= BitConverter.ToUInt64(new byte[8] { 0x7F, 0, 0, 0, 0, 0, 0, 0 }, 0))
+            if (value <= 0x7F)
             {
                 buffer = BitConverter.GetBytes((UInt16)value);
                 s.WriteByte(buffer[0]);
                 return;
             }
 
-            if (value <= BitConverter.ToUInt64(new byte[8] { 0xFF, 0x3F, 0, 0, 0, 0, 0, 0 }, 0))
+            if (value <= 0x3FFF)
             {
                 buffer = BitConverter.GetBytes((UInt16)value);
                 //buffer is backwards, so [1] is what we need first
@@ -1211,7 +1198,7 @@ namespace HPIUtil.NET
                 return;
             }
 
-            if (value <= BitConverter.ToUInt64(new byte[8] { 0xFF, 0xFF, 0x1F, 0, 0, 0, 0, 0 }, 0))
+            if (value <= 0x1FFFFF)
             {
                 buffer = BitConverter.GetBytes((UInt32)value);
                 s.WriteByte((Byte)(buffer[2] + 0x80 + 0x40));
@@ -1219,7 +1206,7 @@ namespace HPIUtil.NET
                 return;
             }
 
-            if (value <= BitConverter.ToUInt64(new byte[8] { 0xFF, 0xFF, 0xFF, 0x0F, 0, 0, 0, 0 }, 0))
+            if (value <= 0x0FFFFFFF)
             {
                 buffer = BitConverter.GetBytes((UInt32)value);
                 s.WriteByte((Byte)(buffer[3] + 0x80 + 0x40 + 0x20));
@@ -1227,41 +1214,41 @@ namespace HPIUtil.NET
                 return;
             }
 
-            if (value <= BitConverter.ToUInt64(new byte[8] { 0xFF, 0xFF, 0xFF, 0xFF, 0x07, 0, 0, 0 }, 0))
+            if (value <= 0x07FFFFFFFF)
             {
-                buffer = BitConverter.GetBytes((UInt64)value);
+                buffer = BitConverter.GetBytes(value);
                 s.WriteByte((Byte)(buffer[4] + 0x80 + 0x40 + 0x20 + 0x10));
                 s.Write(buffer, 0, 4);
                 return;
             }
 
-            if (value <= BitConverter.ToUInt64(new byte[8] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x03, 0, 0 }, 0))
+            if (value <= 0x03FFFFFFFFFF)
             {
-                buffer = BitConverter.GetBytes((UInt64)value);
+                buffer = BitConverter.GetBytes(value);
                 s.WriteByte((Byte)(buffer[5] + 0x80 + 0x40 + 0x20 + 0x10 + 0x08));
                 s.Write(buffer, 0, 5);
                 return;
             }
 
-            if (value <= BitConverter.ToUInt64(new byte[8] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x01, 0 }, 0))
+            if (value <= 0x01FFFFFFFFFFFF)
             {
-                buffer = BitConverter.GetBytes((UInt64)value);
+                buffer = BitConverter.GetBytes(value);
                 s.WriteByte((Byte)(buffer[6] + 0x80 + 0x40 + 0x20 + 0x10 + 0x08 + 0x04));
                 s.Write(buffer, 0, 6);
                 return;
             }
 
-            if (value <= BitConverter.ToUInt64(new byte[8] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0 }, 0))
+            if (value <= 0xFFFFFFFFFFFFFF)
             {
-                buffer = BitConverter.GetBytes((UInt64)value);
+                buffer = BitConverter.GetBytes(value);
                 s.WriteByte(0xFE);
                 s.Write(buffer, 0, 7);
                 return;
             }
 
-            if (value <= BitConverter.ToUInt64(new byte[8] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, 0))
+            if (value <= UInt64.MaxValue)
             {
-                buffer = BitConverter.GetBytes((UInt64)value);
+                buffer = BitConverter.GetBytes(value);
                 s.WriteByte(0xFF);
                 s.Write(buffer, 0, 8);
                 return;

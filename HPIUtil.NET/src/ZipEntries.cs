@@ -50,14 +50,14 @@ namespace HPIUtil.NET
 		{
 			// Action 2 skips the per-file start, progress and end calls, so the caller's own
 			// counts are left alone.
-			if (archive.Callback.Action != 2) 
+			if (archive.Callback.Action != HpiUtil.DEFLATE) 
 			{
-				archive.Callback.StartCompression(1);
+				archive.Callback.StartCompression(HpiUtil.INFLATE);
 				archive.Callback.SetNumFiles(1L);
 				archive.Callback.CompressionProgress(Name); 
 			}
 			((Zip7)archive).ReadFile(fileid, instream);
-			if (archive.Callback.Action != 2) 
+			if (archive.Callback.Action != HpiUtil.DEFLATE) 
 				archive.Callback.EndCompression();
 		}
 	}
@@ -150,40 +150,40 @@ namespace HPIUtil.NET
 
 		public void ExecReadData(Stream instream) 
 		{
-			if (archive.Callback.Action != 2) 
+			if (archive.Callback.Action != HpiUtil.DEFLATE) 
 			{
-				archive.Callback.StartCompression(1);
+				archive.Callback.StartCompression(HpiUtil.INFLATE);
 				archive.Callback.SetNumFiles(1L);
 				archive.Callback.CompressionProgress(Name); 
 			}
 			Stream instr = ((Zip)archive).zip.GetInputStream(zipentry);
-			byte[] lilbuff = new byte[81920];
+			byte[] buffer = new byte[81920];
 			CRC crc = new CRC();
-			long smallbuff = 0;
+			long totalread = 0;
 
 			while (true)
 			{
 				// Caps each read at the bytes still owed by the entry's Size, so a stream that
 				// would yield more than Size stops there; e.g. Size 100000 reads 81920 then 18080.
-				int bytes = (int)Math.Min((long)lilbuff.Length, (Size - smallbuff));
+				int bytes = (int)Math.Min((long)buffer.Length, (Size - totalread));
 				if (bytes <= 0)
 					break;
 
-				int read = instr.Read(lilbuff, 0, bytes);
+				int read = instr.Read(buffer, 0, bytes);
 				if (read <= 0)
 					break;
-				crc.Update(lilbuff, 0, (uint)read);
-				instream.Write(lilbuff, 0, read);
-				smallbuff += read;
+				crc.Update(buffer, 0, (uint)read);
+				instream.Write(buffer, 0, read);
+				totalread += read;
 				
 			}
 			instr.Close();
 			// A short read (stream ended before Size bytes) fails the same check as a checksum
 			// mismatch, after the partial data has already been written to instream.
-			if (smallbuff != Size || crc.GetDigest() != (uint)zipentry.Crc)
+			if (totalread != Size || crc.GetDigest() != (uint)zipentry.Crc)
 				throw new HPIException("CRC Check failed");
 
-			if (archive.Callback.Action != 2) 
+			if (archive.Callback.Action != HpiUtil.DEFLATE) 
 				archive.Callback.EndCompression();
 		}
 	}
