@@ -347,7 +347,7 @@ namespace HPIEdit
 			DirDialog dd = new DirDialog(this, resman.GetString("headerExtract"));
 			if (dd.ShowModal() != (int)StandardId.wxID_OK)
 				return;
-			progress.StartCompression(1);
+			progress.StartCompression(HpiUtil.INFLATE);
 			progress.SetNumFiles(rows.Length);
 			progress.Lock();
 			try {

@@ -11,7 +11,7 @@ namespace HPIEdit
 		private EditorFrame parent;
 		private ArrayList files = new System.Collections.ArrayList();
 
-		public FileListDropSource(EditorFrame parent, wx.Window dropsource) : base((wx.Object)dropsource)
+		public FileListDropSource(EditorFrame parent, wx.Window dropsource) : base(dropsource)
 		{
 			this.parent = parent;
 		}

@@ -20,8 +20,8 @@ namespace HPIEdit
 			// directory and then mailed. The log is written even when mailing fails.
 			try
 			{
-				HPIEdit ne = new HPIEdit(args);
-				ne.Run();
+				HPIEdit app = new HPIEdit(args);
+				app.Run();
 			}
 			catch(Exception crash)
 			{
@@ -64,9 +64,9 @@ namespace HPIEdit
 							// Any format name other than hpi1, zip or 7z leaves format 0 and an
 							// empty extension.
 							switch(arguments[1]) {
-								case "hpi1": format = 1; ext = ".ufo"; break;
-								case "zip": format = 3; ext = ".sdz"; break;
-								case "7z": format = 4; ext = ".sd7"; break;
+								case "hpi1": format = HPIUtil.NET.HpiUtil.HPI_TA; ext = ".ufo"; break;
+								case "zip": format = HPIUtil.NET.HpiUtil.ZIP; ext = ".sdz"; break;
+								case "7z": format = HPIUtil.NET.HpiUtil.SEVENZIP; ext = ".sd7"; break;
 							}
 
 							HPIUtil.NET.Archive arch = HPIUtil.NET.HpiUtil.Create(format);

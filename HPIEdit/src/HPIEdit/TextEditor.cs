@@ -27,19 +27,19 @@ namespace HPIEdit
 			this.resman = ((EditorFrame)parent).resman;
 
 			// The icon is loaded from an embedded resource named after the assembly namespace.
-			wx.Image romico = new wx.Image("HPIEdit.icons.hpiicon.png", BitmapType.wxBITMAP_TYPE_BMP_RESOURCE);
-			wx.Icon rico = new wx.Icon();
-			rico.CopyFromBitmap(new wx.Bitmap(romico));
-			Icon = rico;
+			wx.Image iconimage = new wx.Image("HPIEdit.icons.hpiicon.png", BitmapType.wxBITMAP_TYPE_BMP_RESOURCE);
+			wx.Icon icon = new wx.Icon();
+			icon.CopyFromBitmap(new wx.Bitmap(iconimage));
+			Icon = icon;
 
 			wx.MenuBar mb = new MenuBar();
-			wx.Menu file_data = new Menu();
+			wx.Menu file_menu = new Menu();
 			
-			file_data.Append(1, resman.GetString("optionUpdateArchive"));
-			file_data.Append(2, resman.GetString("optionSaveAs"));
-			file_data.Append(3, resman.GetString("optionClose"));
+			file_menu.Append(1, resman.GetString("optionUpdateArchive"));
+			file_menu.Append(2, resman.GetString("optionSaveAs"));
+			file_menu.Append(3, resman.GetString("optionClose"));
 
-			mb.Append(file_data, resman.GetString("menuFile"));
+			mb.Append(file_menu, resman.GetString("menuFile"));
 			MenuBar = mb;
 
 			EVT_MENU(1, EvtUpdate);
@@ -64,7 +64,7 @@ namespace HPIEdit
 			// of text allow up to 12000.
 			editor.MaxLength = buffer.Length + 10000;
 			editor.AppendText(buffer);
-			editor.KeyUp += EvtKeyDown;
+			editor.KeyUp += EvtKeyUp;
 		}
 
 		/// <summary>
@@ -94,11 +94,11 @@ namespace HPIEdit
 
 		private void EvtSave_As(object sender, Event e)
 		{
-			FileDialog file = new FileDialog(this, resman.GetString("headerSaveAs"), "./", filename, 
+			FileDialog fd = new FileDialog(this, resman.GetString("headerSaveAs"), "./", filename, 
 				"Text File (*.txt)|*.txt|BOS Script (*.bos, *.h)|*.bos; *.h|TDF File (*.tdf)|*.tdf|FBI File (*.fbi)|*.fbi|All Files (*.*)|*.*", 6);
 
-			if (file.ShowModal() == (int)wx.StandardId.wxID_OK) {
-				editor.SaveFile(file.Path);
+			if (fd.ShowModal() == (int)wx.StandardId.wxID_OK) {
+				editor.SaveFile(fd.Path);
 				Close();
 			}
 		}
@@ -108,7 +108,7 @@ namespace HPIEdit
 			Close();
 		}
 
-		private void EvtKeyDown(object sender, Event e)
+		private void EvtKeyUp(object sender, Event e)
 		{
 			// Ctrl+S writes the text back to the archive and closes the editor. Every other key is
 			// passed on.

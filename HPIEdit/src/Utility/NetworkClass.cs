@@ -126,14 +126,14 @@ namespace Utility
 		{
 			try
 			{
-				System.Text.ASCIIEncoding TheReader = new System.Text.ASCIIEncoding();
+				System.Text.ASCIIEncoding DataOut = new System.Text.ASCIIEncoding();
 				byte[] TheData = new byte[Data.Length];
 				if(!TheStream.CanWrite)
 				{
 					throw new Exception("Con not write to stream, is the connection open?");
 				}
 				// ASCII encoding turns any non-ASCII characters into '?'.
-				TheData = TheReader.GetBytes(Data);
+				TheData = DataOut.GetBytes(Data);
 				TheDataStream.Write(TheData, 0, TheData.GetLength(0));
 				return true;
 			}
