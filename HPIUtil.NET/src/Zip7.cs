@@ -292,12 +292,12 @@ namespace HPIUtil.NET
                 if (folderid != UInt64.MaxValue)
                 {
                     UInt64 folderstartpackstreamid = this.folderstartpackstreamindex[folderid];
-                    Int64 compressedSize = 0;
+                    Int64 unpackedSize = 0;
                     if (this.archiveheader.main_streamsinfo.unpackinfo.folders[folderid].numunpackstreamsinfolder == 1)
-                        compressedSize = (Int64)this.archiveheader.main_streamsinfo.unpackinfo.unpacksizes[folderstartpackstreamid];
+                        unpackedSize = (Int64)this.archiveheader.main_streamsinfo.unpackinfo.unpacksizes[folderstartpackstreamid];
                     else
-                        compressedSize = (Int64)this.archiveheader.main_streamsinfo.unpackinfo.folders[folderid].subsizes[fileid - this.folderstartfileindex[folderid]];
-                    new Zip7_File(Path.GetFileName(this.archiveheader.filesinfo.files[i].name), compressedSize, currentdir, i, this);
+                        unpackedSize = (Int64)this.archiveheader.main_streamsinfo.unpackinfo.folders[folderid].subsizes[fileid - this.folderstartfileindex[folderid]];
+                    new Zip7_File(Path.GetFileName(this.archiveheader.filesinfo.files[i].name), unpackedSize, currentdir, i, this);
                 }
                 else if (this.archiveheader.filesinfo.files[i].isemptyfile)
                     new Zip7_File(Path.GetFileName(this.archiveheader.filesinfo.files[i].name), 0, currentdir, i, this);
